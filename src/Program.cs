@@ -15,7 +15,10 @@ internal static class Program
     [STAThread]
     public static void Main()
     {
+        // Ensure a single native application owns the floating windows.
         using var mutex = new Mutex(initiallyOwned: true, MutexName, out var createdNew);
+        // A second launch finds the mutex already held, so it only asks the running instance to
+        // show its workbench and exits without building a WPF application.
         if (!createdNew)
         {
             NativeMethods.BroadcastShowWorkbench();

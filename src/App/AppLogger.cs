@@ -15,9 +15,9 @@ namespace FloatingBrowser.Windows.App
     internal static class AppLogger
     {
         internal static void Info(string message) => Write("INFO", message);
-        internal static void Error(string message, Exception error = null) => Write("ERROR", message, error);
+        internal static void Error(string message, Exception? error = null) => Write("ERROR", message, error);
 
-        private static void Write(string level, string message, Exception error = null)
+        private static void Write(string level, string message, Exception? error = null)
         {
             try
             {

@@ -17,9 +17,9 @@ namespace FloatingBrowser.Windows.App
 {
     internal sealed class FloatingBrowserApplication : Application
     {
-        private TrayController _tray;
-        private GlobalHotKeyManager _hotKeys;
-        private UiResponsivenessMonitor _responsiveness;
+        private TrayController? _tray;
+        private GlobalHotKeyManager? _hotKeys;
+        private UiResponsivenessMonitor? _responsiveness;
 
         public FloatingBrowserApplication()
         {
@@ -66,6 +66,7 @@ namespace FloatingBrowser.Windows.App
         private void OnExit(object sender, ExitEventArgs e)
         {
             _responsiveness?.Dispose();
+            // Hotkeys are released before the windows so none fires while they are torn down.
             _hotKeys?.Dispose();
             BrowserWindowManager.Shared.CloseAllForExit();
             _tray?.Dispose();

@@ -155,7 +155,7 @@ namespace FloatingBrowser.Windows.App
         internal static extern bool GetWindowRect(IntPtr hWnd, out NativeRect rectangle);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr FindWindow(string className, string windowName);
+        private static extern IntPtr FindWindow(string? className, string windowName);
 
         /// <summary>
         /// Restoring comes first so a minimized workbench is visible before the foreground request,

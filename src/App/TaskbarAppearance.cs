@@ -14,11 +14,11 @@ namespace FloatingBrowser.Windows.App
         internal const string Pin = "Pin";
         internal const string Hidden = "Hidden";
 
-        internal static bool IsSupported(string value) => value == Brand || value == Pin || value == Hidden;
+        internal static bool IsSupported(string? value) => value == Brand || value == Pin || value == Hidden;
 
-        internal static void Apply(Window window, string value)
+        internal static void Apply(Window window, string? value)
         {
-            var normalized = IsSupported(value) ? value : Brand;
+            var normalized = IsSupported(value) ? value! : Brand;
             window.ShowInTaskbar = normalized != Hidden;
             window.Icon = normalized == Pin ? PinImage() : null;
         }

@@ -93,7 +93,9 @@ internal sealed class BrowserWindowManager {
             var active = _active ?? _windows.LastOrDefault();
             if (active == null) return;
             active.TraceVisibility("boss-key");
-            if (!active.IsBrowserVisible) { active.ShowBrowser(true); return; }
+            // A visible but minimized window counts as hidden, so the key restores it instead of
+            // hiding it.
+            if (!active.IsBrowserVisible || active.WindowState == WindowState.Minimized) { active.ShowBrowser(true); return; }
             // A visible window first tries to switch to its document page; only if that is refused
             // is it hidden.
             if (!active.TryToggleDocumentPage()) active.HideBrowser(true);
