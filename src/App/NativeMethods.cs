@@ -22,6 +22,7 @@ namespace FloatingBrowser.Windows.App
         internal const int SwRestore = 9;
         internal const int GwlExStyle = -20;
         internal const long WsExLayered = 0x00080000L;
+        internal const uint WsPopup = 0x80000000;
         internal const uint LwaAlpha = 0x2;
         internal const uint SwpNoSize = 0x0001;
         internal const uint SwpNoMove = 0x0002;

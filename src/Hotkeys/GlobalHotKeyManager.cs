@@ -77,10 +77,3 @@ internal sealed class GlobalHotKeyManager : IDisposable
         _source.Dispose();
     }
 }
-
-internal sealed class ParsedShortcut
-{
-    internal string Display { get; set; } = "";
-    internal uint Modifiers { get; set; }
-    internal uint VirtualKey { get; set; }
-}

@@ -14,7 +14,7 @@ internal sealed class LicenseWindow : Window
     /// </summary>
     private static LicenseWindow? _current;
     private readonly TextBlock _message = UiFactory.Text("正在读取授权…", 18, FontWeights.SemiBold, ThemeManager.Accent);
-    private readonly TextBlock _detail = UiFactory.Text("", 12, color: ThemeManager.Muted);
+    private readonly TextBlock _detail = UiFactory.Text("", 12, foreground: ThemeManager.Muted);
     private readonly TextBox _key = UiFactory.TextBox("粘贴 License Key");
     private readonly Button _activate;
     private readonly Button _deactivate;
@@ -63,7 +63,7 @@ internal sealed class LicenseWindow : Window
     {
         var root = new StackPanel { Margin = new Thickness(36) };
         root.Children.Add(UiFactory.Text("试用与激活", 30, FontWeights.Bold));
-        var lead = UiFactory.Text("无需注册账号；授权与设备凭证保存在 Windows 当前用户的安全存储。", 13, color: ThemeManager.Muted);
+        var lead = UiFactory.Text("无需注册账号；授权与设备凭证保存在 Windows 当前用户的安全存储。", 13, foreground: ThemeManager.Muted);
         lead.Margin = new Thickness(0, 6, 0, 24);
         root.Children.Add(lead);
 
