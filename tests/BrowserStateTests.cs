@@ -199,3 +199,18 @@ public class CompositionFrameWaitTests
         Assert.Equal(2, calls);
     }
 }
+
+public class DocumentShellResourceTests
+{
+    [Fact]
+    public void TheFourFilesDocumentSurfaceServesAreEmbeddedAndThePageDefinesItsNativeApi()
+    {
+        var assembly = typeof(DocumentVisibilityState).Assembly;
+        foreach (var name in new[] { "index.html", "word-shell.css", "word-ribbon-icons.svg", "word-font-group.png" })
+            Assert.NotNull(assembly.GetManifestResourceStream("DocumentShell." + name));
+        using var reader = new StreamReader(assembly.GetManifestResourceStream("DocumentShell.index.html")!);
+        var page = reader.ReadToEnd();
+        foreach (var part in new[] { "window.floatingDocumentNative", "setWebOpen(open, x, y, visibilityAck)", "id=\"shortcut-label\"", "__floatingDocumentShortcut", "kind: 'layout'", "kind: 'browserAction'" })
+            Assert.Contains(part, page);
+    }
+}
