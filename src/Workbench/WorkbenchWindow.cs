@@ -26,7 +26,7 @@ internal sealed class WorkbenchWindow : Window
     private readonly StackPanel _bookmarks = new();
     private readonly StackPanel _history = new();
     private readonly TextBox _address = UiFactory.TextBox("输入网址或搜索内容，回车打开悬浮窗口");
-    private List<BrowserWindowInfo> _shownWindows = [];
+    private IReadOnlyList<BrowserWindowInfo> _shownWindows = [];
     private List<Bookmark> _shownBookmarks = [];
     private List<HistoryEntry> _shownHistory = [];
     private bool _exiting;
@@ -107,7 +107,7 @@ internal sealed class WorkbenchWindow : Window
 
     private void Refresh(bool force)
     {
-        var windows = BrowserWindowManager.Shared.Windows.ToList();
+        var windows = BrowserWindowManager.Shared.Windows;
         if (force || !WorkbenchViewData.SameWindows(_shownWindows, windows))
         {
             _shownWindows = windows;
