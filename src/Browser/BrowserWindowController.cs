@@ -300,6 +300,7 @@ internal sealed class BrowserWindowController : Window
         else
         {
             _document?.DetachPage();
+            foreach (var property in new[] { WidthProperty, HeightProperty, OpacityProperty, VisibilityProperty }) _page.ClearValue(property);
             _toolbar.Visibility = Visibility.Visible;
             _host.Child = _page;
         }
