@@ -1,5 +1,5 @@
 /*
- * Runs a flush callback on the thread pool and reports whether it finished within a time limit,
+ * Runs a flush callback on the thread pool and reports whether it finished without error within a time limit,
  * allowing only one flush at a time. The single-slot semaphore is released when the flush ends,
  * even if the caller has already returned false because the deadline passed.
  */
@@ -30,6 +30,7 @@ internal sealed class CompositionFrameWait {
                 _slot.Release();
             }
         });
-        return await Task.WhenAny(frame, deadline).ConfigureAwait(false) == frame;
+        // Reading Exception observes a fault, which counts as a failed flush.
+        return await Task.WhenAny(frame, deadline).ConfigureAwait(false) == frame && frame.Exception == null;
     }
 }
