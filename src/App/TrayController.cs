@@ -32,7 +32,7 @@ internal sealed class TrayController : IDisposable
         menu.Items.Add(new ToolStripSeparator());
 
         // Lists at most five windows, matching the manager's cap.
-        var windows = BrowserWindowManager.Shared.Windows.Take(5).ToList();
+        var windows = BrowserWindowManager.Shared.Windows.Take(BrowserWindowManager.WindowLimit).ToList();
         if (windows.Count == 0) menu.Items.Add(new ToolStripMenuItem("暂无悬浮窗口") { Enabled = false });
         foreach (var window in windows)
         {

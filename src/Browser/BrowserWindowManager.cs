@@ -31,7 +31,7 @@ internal sealed class BrowserWindowManager {
     internal static BrowserWindowManager Shared { get; } = new();
     private readonly List<BrowserWindowController> _windows = [];
     private BrowserWindowController? _active;
-    private const int WindowLimit = 5;
+    internal const int WindowLimit = 5;
     private readonly PendingWindowOpens _pendingOpens = new(WindowLimit);
     internal event EventHandler? Changed;
     /// <summary>

@@ -46,12 +46,12 @@ namespace FloatingBrowser.Windows.Browser
                 if (hasBit)
                 {
                     // 恢复 Alpha = 255、清除 WS_EX_LAYERED，避免长期不透明窗口保留分层样式。
-                    if (_ops.SetAlpha(handle, 255, out _))
+                    if (_ops.SetAlpha(handle, WindowOpacityPolicy.OpaqueAlpha, out _))
                     {
                         // Setting 255 before the clear means that if the clear fails below,
                         // AppliedAlpha still matches the alpha left on the window that is still
                         // layered.
-                        AppliedAlpha = 255;
+                        AppliedAlpha = WindowOpacityPolicy.OpaqueAlpha;
                     }
                     _ops.SetExStyle(handle, current & ~_layeredBit, out var clearError);
                     var updated = _ops.GetExStyle(handle);
@@ -104,9 +104,9 @@ namespace FloatingBrowser.Windows.Browser
                     // stays layered but shows fully opaque.
                     if ((_ops.GetExStyle(handle) & _layeredBit) != 0)
                     {
-                        if (_ops.SetAlpha(handle, 255, out _))
+                        if (_ops.SetAlpha(handle, WindowOpacityPolicy.OpaqueAlpha, out _))
                         {
-                            AppliedAlpha = 255;
+                            AppliedAlpha = WindowOpacityPolicy.OpaqueAlpha;
                         }
                         failureReason = "设置窗口透明度 SetLayeredWindowAttributes 失败且回滚 WS_EX_LAYERED 失败";
                         return false;
