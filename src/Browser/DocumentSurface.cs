@@ -314,7 +314,7 @@ internal sealed class DocumentSurface : Grid, IDisposable {
             !ReadBoolean(message, "autoHide", out var autoHide) ||
             !ReadBoolean(message, "settingsOpen", out var settingsOpen)) return;
         int? acknowledgement = message.TryGetValue("visibilityAck", out var value) && value is int number
-            ? number : (int?)null;
+            ? number : null;
         // AcceptLayout decides whether the layout is applied, taking the open flag and the
         // optional visibilityAck number, and returns false to reject the message.
         if (!_visibility.AcceptLayout(open, acknowledgement)) return;

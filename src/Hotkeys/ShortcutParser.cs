@@ -53,7 +53,7 @@ internal static class ShortcutParser
         if ((modifiers & ModifierKeys.Alt) != 0) parts.Add("Alt");
         if ((modifiers & ModifierKeys.Shift) != 0) parts.Add("Shift");
         if ((modifiers & ModifierKeys.Windows) != 0) parts.Add("Win");
-        parts.Add(key is >= Key.D0 and <= Key.D9 ? ((int)(key - Key.D0)).ToString() : key.ToString());
+        parts.Add(key is >= Key.D0 and <= Key.D9 ? (key - Key.D0).ToString() : key.ToString());
         return string.Join("+", parts);
     }
 
